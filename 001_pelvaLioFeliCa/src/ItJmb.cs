@@ -67,8 +67,8 @@ namespace pelvaLio.FeliCa
             
             // 日付
             int year = ItMisc.ToNum(data, 14, 2);
-            // Month and day are plain binary bytes 12 and 11, and the year is bytes 14 and 15 read
-            // big-endian.
+            // Month and day are BCD bytes 12 and 11, and the year is BCD bytes 14 and 13, the high
+            // digits in byte 14.
             int month = ItMisc.ToNum(data, 12, 1);
             int day = ItMisc.ToNum(data, 11, 1);
 
@@ -160,8 +160,8 @@ namespace pelvaLio.FeliCa
         static public DateTime ConvertJmbExpDate(byte[] data)
         {
             DateTime ret;
-            // The year is bytes 15 and 16 read as plain binary, so data needs at least 17 bytes;
-            // month is byte 13 and day is byte 12.
+            // The year is BCD bytes 15 and 14, the high digits in byte 15; month is byte 13 and day
+            // is byte 12, both BCD.
             int year = ItMisc.ToNum(data, 15, 2);
             int month = ItMisc.ToNum(data, 13, 1);
             int day = ItMisc.ToNum(data, 12, 1);

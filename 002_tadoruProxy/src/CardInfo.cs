@@ -137,8 +137,8 @@ namespace tadoruProxy
                 {
                     if (this.ifc.OpenLibrary() == false)
                     {
-                        log.Error(string.Format("カードリーダライブラリオープン失敗({0})", ItFelica.Result.ErrInitialize));
-                        return ItFelica.Result.ErrInitialize;
+                        log.Error(string.Format("カードリーダライブラリオープン失敗({0})", ItFelica.Result.OpenError));
+                        return ItFelica.Result.OpenError;
                     }
                 }
             }
@@ -160,7 +160,7 @@ namespace tadoruProxy
         /// <returns></returns>
         public uint GetVersionNumber()
         {
-            return this.ifc.GetVersionNumber();
+            return (uint)this.ifc.GetVersionNumber();
         }
 
       

@@ -43,7 +43,7 @@ namespace tadoruProxy
 
         private string testUrl = string.Empty;
 
-        private ItFelica.Result cardReaderStatus = ItFelica.Result.ErrDevDisconnected;
+        private ItFelica.Result cardReaderStatus = ItFelica.Result.NoConnect;
         /// <summary>
         /// 不要なリソースを破棄
         /// </summary>
@@ -281,7 +281,7 @@ namespace tadoruProxy
 
             string retStr = string.Empty;
 
-            if (cardReaderStatus == ItFelica.Result.ErrDevDisconnected)
+            if (cardReaderStatus == ItFelica.Result.NoConnect)
             {
                 log.Warn("未接続状態のため、カード情報再初期化");
                 cardInfo = new CardInfo();
@@ -293,13 +293,13 @@ namespace tadoruProxy
             switch (result)
             {
                 // エラー文字列にマッピングする
-                case ItFelica.Result.ErrDevDisconnected:
+                case ItFelica.Result.NoConnect:
                     retStr = "ICカードリーダーが接続されていません。:" + result;
                     cardReaderStatus = result;
                     break;
-                case ItFelica.Result.ErrInitialize:
+                case ItFelica.Result.OpenError:
                     retStr = "ライブラリのオープンに失敗しました。:" + result;
-                    cardReaderStatus = ItFelica.Result.ErrDevDisconnected;
+                    cardReaderStatus = ItFelica.Result.NoConnect;
                     break;
                 case ItFelica.Result.SmartCard:
                     // Ver確認をここで実施
