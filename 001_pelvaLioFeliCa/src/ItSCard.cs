@@ -211,17 +211,9 @@ namespace pelvaLio.FeliCa
 				return false;
 			}
 
-			IntPtr hCard = IntPtr.Zero;
-			byte[] sendPci = null;
-			if (!Connect(ref hCard, ref sendPci))
-			{
-				return false;
-			}
-
-			bool result = Polling(hCard, sendPci, sysCode, idm, pmm);
-
-			SCardDisconnect(hCard, new IntPtr(SCARD_LEAVE_CARD));
-			return result;
+			byte[] cardIdm = idm;
+			byte[] cardPmm = pmm;
+			return WithCard((hCard, sendPci) => Polling(hCard, sendPci, sysCode, cardIdm, cardPmm));
 		}
 		/// <summary>
 		/// 指定ブロック読み込み
@@ -247,17 +239,8 @@ namespace pelvaLio.FeliCa
 				return false;
 			}
 
-			IntPtr hCard = IntPtr.Zero;
-			byte[] sendPci = null;
-			if (!Connect(ref hCard, ref sendPci))
-			{
-				return false;
-			}
-
-			bool result = ReadBlock(hCard, sendPci, idm, seviceCode, addr, data);
-
-			SCardDisconnect(hCard, new IntPtr(SCARD_LEAVE_CARD));
-			return result;
+			byte[] buffer = data;
+			return WithCard((hCard, sendPci) => ReadBlock(hCard, sendPci, idm, seviceCode, addr, buffer));
 		}
 		/// <summary>
 		/// 指定ブロック連続読み込み
@@ -270,8 +253,6 @@ namespace pelvaLio.FeliCa
 		/// <returns>結果 正常:true</returns>
 		public bool BlockReadAll(byte[] idm, ushort seviceCode, ushort sysCode, ref List<byte[]> data)
 		{
-			bool result = true;
-
 			// サイズチェック
 			if (idm.Length < 8)
 			{
@@ -284,27 +265,22 @@ namespace pelvaLio.FeliCa
 				return false;
 			}
 
-			IntPtr hCard = IntPtr.Zero;
-			byte[] sendPci = null;
-			if (!Connect(ref hCard, ref sendPci))
-			{
-				return false;
-			}
-
 			// 読み込み
-			byte[] buff = new byte[16];
-			for (int i = 0; i < 128; i++)
+			List<byte[]> blocks = data;
+			return WithCard((hCard, sendPci) =>
 			{
-				Array.Clear(buff, 0, buff.Length);
-				if (!ReadBlock(hCard, sendPci, idm, seviceCode, (byte)i, buff) || (buff[0] == 0 && buff[2] == 0))
+				byte[] buff = new byte[16];
+				for (int i = 0; i < 128; i++)
 				{
-					break;
+					Array.Clear(buff, 0, buff.Length);
+					if (!ReadBlock(hCard, sendPci, idm, seviceCode, (byte)i, buff) || (buff[0] == 0 && buff[2] == 0))
+					{
+						break;
+					}
+					blocks.Add((byte[])buff.Clone());
 				}
-				data.Add((byte[])buff.Clone());
-			}
-
-			SCardDisconnect(hCard, new IntPtr(SCARD_LEAVE_CARD));
-			return result;
+				return true;
+			});
 		}
 		/// <summary>
 		/// メッセージ送信先を設定
@@ -394,25 +370,24 @@ namespace pelvaLio.FeliCa
 				return false;
 			}
 
-			IntPtr hCard = IntPtr.Zero;
-			byte[] sendPci = null;
-			if (!Connect(ref hCard, ref sendPci))
+			byte[] cardIdm = idm;
+			List<ushort> codes = sysCode;
+			return WithCard((hCard, sendPci) =>
 			{
-				return false;
-			}
-
-			// ワイルドカードでポーリングしてIDmを取得し、システムコードを要求
-			byte[] response = null;
-			bool result = Polling(hCard, sendPci, 0xFFFF, idm, new byte[8])
-				&& Transmit(hCard, sendPci, 0x0C, CopyIdm(idm, 0), ref response) && response.Length >= 11;
-			// システムコード数に続いてシステムコード(ビッグエンディアン)
-			for (int i = 0; result && i < response[10] && 12 + i * 2 < response.Length; i++)
-			{
-				sysCode.Add((ushort)((response[11 + i * 2] << 8) | response[12 + i * 2]));
-			}
-
-			SCardDisconnect(hCard, new IntPtr(SCARD_LEAVE_CARD));
-			return result;
+				// ワイルドカードでポーリングしてIDmを取得し、システムコードを要求
+				byte[] response = null;
+				if (!Polling(hCard, sendPci, 0xFFFF, cardIdm, new byte[8])
+					|| !Transmit(hCard, sendPci, 0x0C, CopyIdm(cardIdm, 0), ref response) || response.Length < 11)
+				{
+					return false;
+				}
+				// システムコード数に続いてシステムコード(ビッグエンディアン)
+				for (int i = 0; i < response[10] && 12 + i * 2 < response.Length; i++)
+				{
+					codes.Add((ushort)((response[11 + i * 2] << 8) | response[12 + i * 2]));
+				}
+				return true;
+			});
 		}
 		/// <summary>
 		/// サービスコードリスト取得
@@ -427,42 +402,39 @@ namespace pelvaLio.FeliCa
 				return false;
 			}
 
-			IntPtr hCard = IntPtr.Zero;
-			byte[] sendPci = null;
-			if (!Connect(ref hCard, ref sendPci))
+			List<ushort> codes = serviceCode;
+			return WithCard((hCard, sendPci) =>
 			{
-				return false;
-			}
-
-			byte[] idm = new byte[8];
-			bool result = Polling(hCard, sendPci, sysCode, idm, new byte[8]);
-			// インデックス 0 から FFFF が返るまで探索
-			for (int index = 0; result && index <= 0xFFFF; index++)
-			{
-				// インデックス(リトルエンディアン)
-				byte[] param = CopyIdm(idm, 2);
-				param[8] = (byte)index;
-				param[9] = (byte)(index >> 8);
-				byte[] response = null;
-				result = Transmit(hCard, sendPci, 0x0A, param, ref response) && response.Length >= 12;
-				if (!result)
+				byte[] idm = new byte[8];
+				if (!Polling(hCard, sendPci, sysCode, idm, new byte[8]))
 				{
-					break;
+					return false;
 				}
-				ushort code = (ushort)(response[10] | (response[11] << 8));
-				if (code == 0xFFFF)
+				// インデックス 0 から FFFF が返るまで探索
+				for (int index = 0; index <= 0xFFFF; index++)
 				{
-					break;
+					// インデックス(リトルエンディアン)
+					byte[] param = CopyIdm(idm, 2);
+					param[8] = (byte)index;
+					param[9] = (byte)(index >> 8);
+					byte[] response = null;
+					if (!Transmit(hCard, sendPci, 0x0A, param, ref response) || response.Length < 12)
+					{
+						return false;
+					}
+					ushort code = (ushort)(response[10] | (response[11] << 8));
+					if (code == 0xFFFF)
+					{
+						break;
+					}
+					// 2バイトはサービスコード、4バイトはエリアコードなので読み飛ばす
+					if (response.Length == 12)
+					{
+						codes.Add(code);
+					}
 				}
-				// 2バイトはサービスコード、4バイトはエリアコードなので読み飛ばす
-				if (response.Length == 12)
-				{
-					serviceCode.Add(code);
-				}
-			}
-
-			SCardDisconnect(hCard, new IntPtr(SCARD_LEAVE_CARD));
-			return result;
+				return true;
+			});
 		}
 		/*-----------------------------------------------------------------
 		* Private
@@ -484,14 +456,14 @@ namespace pelvaLio.FeliCa
 			return Encoding.ASCII.GetString(readers, 0, Array.IndexOf(readers, (byte)0));
 		}
 		/// <summary>
-		/// カードに接続
+		/// カードに接続して処理を行い、切断する
 		/// </summary>
-		/// <param name="hCard">カードのハンドルを返す</param>
-		/// <param name="sendPci">送信時のプロトコル情報(SCARD_IO_REQUEST)を返す</param>
-		/// <returns>結果 接続:true カードなし:false</returns>
-		private bool Connect(ref IntPtr hCard, ref byte[] sendPci)
+		/// <param name="action">接続中の処理 引数はカードのハンドルと送信時のプロトコル情報(SCARD_IO_REQUEST)</param>
+		/// <returns>処理の結果 カードなし:false</returns>
+		private bool WithCard(Func<IntPtr, byte[], bool> action)
 		{
 			string reader = GetReaderName();
+			IntPtr hCard = IntPtr.Zero;
 			IntPtr protocol = IntPtr.Zero;
 			if (reader == null || SCardConnect(hContext, reader, new IntPtr(SCARD_SHARE_SHARED), new IntPtr(SCARD_PROTOCOL_T0_T1), ref hCard, ref protocol) != SCARD_S_SUCCESS)
 			{
@@ -500,10 +472,14 @@ namespace pelvaLio.FeliCa
 
 			// プロトコルと構造体のサイズ Windowsは32ビット、pcsc-liteはunsigned longが2つ
 			int size = (Environment.OSVersion.Platform == PlatformID.Win32NT) ? 4 : IntPtr.Size;
-			sendPci = new byte[size * 2];
+			byte[] sendPci = new byte[size * 2];
 			Array.Copy(BitConverter.GetBytes(protocol.ToInt64()), 0, sendPci, 0, size);
 			Array.Copy(BitConverter.GetBytes((long)sendPci.Length), 0, sendPci, size, size);
-			return true;
+
+			bool result = action(hCard, sendPci);
+
+			SCardDisconnect(hCard, new IntPtr(SCARD_LEAVE_CARD));
+			return result;
 		}
 		/// <summary>
 		/// FeliCaコマンドをパススルーAPDUで送信し、レスポンスを受け取る
