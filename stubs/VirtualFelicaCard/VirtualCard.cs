@@ -191,9 +191,10 @@ namespace VirtualFelicaCard
 			for (int i = 0, pos = 12 + services * 2; i < blocks; i++)
 			{
 				// ブロックリストエレメント: 2バイト(先頭ビット1)または3バイト
+				bool twoBytes = (frame[pos] & 0x80) != 0;
 				int serviceIndex = frame[pos] & 0x0F;
-				int number = (frame[pos] & 0x80) != 0 ? frame[pos + 1] : frame[pos + 1] | frame[pos + 2] << 8;
-				pos += (frame[pos] & 0x80) != 0 ? 2 : 3;
+				int number = twoBytes ? frame[pos + 1] : frame[pos + 1] | frame[pos + 2] << 8;
+				pos += twoBytes ? 2 : 3;
 				List<byte[]> list = null;
 				bool found = serviceIndex < services && system.Blocks.TryGetValue((ushort)(frame[11 + serviceIndex * 2] | frame[12 + serviceIndex * 2] << 8), out list);
 				if (!found || number >= list.Count)
