@@ -77,6 +77,9 @@ namespace Tadoru.Tests
 			Assert.Equal(("東京", "JY01", "新宿", "山手線", "JR東日本"), (ride.InStationName, ride.InStationNumber, ride.OutStationName, ride.OutLineName, ride.OutCompanyName));
 			Assert.Equal(6.14, Math.Round(ride.Distance, 2));
 			Assert.Equal(280.1, Math.Round(ride.Angle, 1));
+			// 地域をまたぐ乗車: 地域コードの上位2ビットが入場、次の2ビットが出場
+			ItSuica crossArea = new ItSuica(Hex.Bytes("16 01 00 02 35 91 25 01 01 0A D0 07 00 00 09 10"), db, 0);
+			Assert.Equal(("東京", "新清水"), (crossArea.InStationName, crossArea.OutStationName));
 
 			ItSuica bus = new ItSuica(Hex.Bytes("05 0D 00 0F 35 8A 01 23 00 45 10 27 00 00 05 00"), db, 0);
 			Assert.Equal(("渋谷駅前", "都01", "都営バス", string.Empty), (bus.OutStationName, bus.OutLineName, bus.OutCompanyName, bus.InStationName));

@@ -481,7 +481,7 @@ namespace pelvaLio.FeliCa
 		{
 			get
 			{
-				return (byte)(this.region >> 6);
+				return (byte)((this.region >> 4) & 0x03);
 			}
 		}
 
