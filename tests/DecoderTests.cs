@@ -183,12 +183,12 @@ namespace Tadoru.Tests
 		[Fact]
 		public void ItCicaSplitsPaymentAndChargeAndSwitchesTimePosition()
 		{
-			// 種別0は支払(負数)
-			ItCica pay = new ItCica(Hex.Bytes("35 8A 00 02 9E 00 11 00 22 00 0F EC 00 00 00 C8"), 0);
+			// 上位0x1は支払(負数)
+			ItCica pay = new ItCica(Hex.Bytes("35 8A 00 02 9E 00 11 00 22 00 1F EC 00 00 00 C8"), 0);
 			Assert.Equal((-200, 0, 2000), (pay.Money, pay.Charge, pay.Balance));
 			Assert.Equal(new DateTime(2026, 12, 10, 10, 30, 0), pay.Date);
-			// 種別1はチャージ、時刻は別の位置
-			ItCica charge = new ItCica(Hex.Bytes("35 8A 29 E7 FF 00 11 00 22 00 10 14 00 00 00 C8"), 0);
+			// 上位0x5はチャージ、時刻は別の位置
+			ItCica charge = new ItCica(Hex.Bytes("35 8A 29 E7 FF 00 11 00 22 00 50 14 00 00 00 C8"), 0);
 			Assert.Equal((0, 200), (charge.Money, charge.Charge));
 			Assert.Equal(new DateTime(2026, 12, 10, 10, 30, 0), charge.Date);
 		}

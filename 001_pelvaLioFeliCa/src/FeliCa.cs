@@ -205,7 +205,7 @@ namespace pelvaLio.FeliCa
 			short type = (short)(sCharge >> 12);
 			const int MinusMask = unchecked((short)0xf000);
 			int amount = ((sCharge & 0x800) == 0)?(sCharge & 0xfff) * 10:(sCharge | MinusMask) * 10;
-			if (type == 0) {
+			if (type == 1) {
 				money = amount;
 				charge = 0;
 			} else {

@@ -74,13 +74,12 @@ namespace pelvaLio.FeliCa
 			try
 			{
 				this.date = new DateTime(2000 + data[0x00], data[0x01], data[0x02], data[0x03], data[0x04], data[0x05]);
-				this.balance = ItMisc.ToShort(data, 0x0e);
 			}
 			catch (Exception)
 			{
-				this.date = DateTime.Now;
-				this.balance = 0;
+				this.date = new DateTime(2000, 1, 1, 0, 0, 0);
 			}
+			this.balance = ItMisc.ToShort(data, 0x0e);
 		}
 	}
 }

@@ -99,16 +99,14 @@ namespace pelvaLio.FeliCa
 
             try
             {
-                // The year is always 2000. Because the balance is set inside the same try, an
-                // invalid date makes the date the current time and the balance 0.
+                // The year is always 2000. An invalid date gives 2000/1/1 0:00, as in ItMisc.ToDate.
                 this.date = new DateTime(2000, month, day, hour, min, index);
-                this.balance = ItMisc.ToInt(data, 12) & 0x0FFFFFF;
             }
             catch (Exception)
             {
-                this.date = System.DateTime.Now;
-                this.balance = 0;
+                this.date = new DateTime(2000, 1, 1, 0, 0, 0);
             }
+            this.balance = ItMisc.ToInt(data, 12) & 0x0FFFFFF;
 
             // Entry codes come from bytes 7 and 8 and exit codes from bytes 3 and 4.
             this.inLineCode = data[7];

@@ -618,13 +618,13 @@ namespace pelvaLio.FeliCa
 			strCallBack.hHandle = hWind;
 
 			// カードを見つけたら送信するメッセージを登録
-			byte[] arr1 = Array.ConvertAll(msgFindCard.ToCharArray(), c => Convert.ToByte(c));
+			byte[] arr1 = Array.ConvertAll((msgFindCard + "\0").ToCharArray(), c => Convert.ToByte(c));
 			GCHandle hMessageOfCardFind;
 			hMessageOfCardFind = GCHandle.Alloc(arr1, GCHandleType.Pinned);
 			strCallBack.lngMessageOfCardFind = hMessageOfCardFind.AddrOfPinnedObject().ToInt32();
 
 			// カードが監視範囲から外れたら送信するメッセージを登録
-			byte[] arr2 = Array.ConvertAll(msgLoseCard.ToCharArray(), c => Convert.ToByte(c));
+			byte[] arr2 = Array.ConvertAll((msgLoseCard + "\0").ToCharArray(), c => Convert.ToByte(c));
 			GCHandle hMessageOfCardLoss;
 			hMessageOfCardLoss = GCHandle.Alloc(arr2, GCHandleType.Pinned);
 			strCallBack.lngMessageOfCardLoss = hMessageOfCardLoss.AddrOfPinnedObject().ToInt32();

@@ -74,13 +74,12 @@ namespace pelvaLio.FeliCa
 			try
 			{
 				this.date = new DateTime(2000, mon, day, hour, min, index);
-				this.balance = ItMisc.ToInt(data, 0x0c) & 0xffffff;
 			}
 			catch (Exception)
 			{
-				this.date = DateTime.Now;
-				this.balance = 0;
+				this.date = new DateTime(2000, 1, 1, 0, 0, 0);
 			}
+			this.balance = ItMisc.ToInt(data, 0x0c) & 0xffffff;
 		}
 	}
 }
