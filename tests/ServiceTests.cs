@@ -54,9 +54,24 @@ namespace Tadoru.Tests
 		[Fact]
 		public void CrossdomainXmlAnswersThePolicyFile()
 		{
-			string policy = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crossdomain.xml"));
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crossdomain.xml");
+			string policy = File.ReadAllText(path);
 			Assert.Contains("<cross-domain-policy>", policy);
 			Assert.Equal(policy, ServiceUnderMonoService.Get("/crossdomain.xml"));
+
+			// ファイルが無ければ待たせずに 404 を返す
+			File.Move(path, path + ".bak");
+			try
+			{
+				HttpWebRequest request = WebRequest.CreateHttp("http://localhost:60009/crossdomain.xml");
+				request.Timeout = 5000;
+				WebException e = Assert.Throws<WebException>(() => request.GetResponse());
+				Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)e.Response).StatusCode);
+			}
+			finally
+			{
+				File.Move(path + ".bak", path);
+			}
 		}
 
 		[Fact]

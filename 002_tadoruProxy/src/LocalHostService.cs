@@ -154,9 +154,17 @@ namespace tadoruProxy
                 }
 
             }
+            catch (Exception e)
+            {
+                log.Error(string.Format("サービスリクエストの処理に失敗しました={0}", e.Message));
+            }
             finally
             {
-                EventRegistBeginGetContext();
+                // サービス終了でリスナーを閉じた後は再開しない
+                if (this.listener != null && this.listener.IsListening)
+                {
+                    EventRegistBeginGetContext();
+                }
                 log.Info("サービスリクエストを終了しました。");
             }
 
@@ -187,11 +195,11 @@ namespace tadoruProxy
                 if (System.IO.File.Exists(crossXmlPath) == true)
                 {
                     // crossdomain.xmlの中身を全て読み込む
-                    System.IO.StreamReader crossXmlFile =
-                        new System.IO.StreamReader(crossXmlPath, Encoding.GetEncoding("Shift_JIS"));
-
-                    responseString = crossXmlFile.ReadToEnd();
-                    crossXmlFile.Close();
+                    using (System.IO.StreamReader crossXmlFile =
+                        new System.IO.StreamReader(crossXmlPath, Encoding.GetEncoding("Shift_JIS")))
+                    {
+                        responseString = crossXmlFile.ReadToEnd();
+                    }
 
                     // 返送する
                     SendResponse(context.Response, responseString);
@@ -199,11 +207,18 @@ namespace tadoruProxy
                 else
                 {
                     log.Fatal("crossdomain.xmlが見つかりませんでした。");
+                    context.Response.StatusCode = 404;
                 }
             }
             catch (Exception e)
             {
                 log.Fatal(string.Format("crossdomain.xmlの読み込みに失敗しました={0}", e.Message));
+                context.Response.StatusCode = 500;
+            }
+            finally
+            {
+                // 応答を返せなかった時も接続を閉じる
+                context.Response.Close();
             }
             
         }

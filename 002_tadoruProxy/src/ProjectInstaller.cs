@@ -86,8 +86,9 @@ namespace tadoruProxy
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                this.Context.LogMessage(e.Message);
             }
         }
 
@@ -102,6 +103,7 @@ namespace tadoruProxy
             System.ServiceProcess.ServiceController ctrl = new System.ServiceProcess.ServiceController();
             ctrl.ServiceName = serviceInstaller1.ServiceName;
             ctrl.Start();
+            ctrl.Close();
         }
 
         #region
