@@ -12,5 +12,5 @@ if ! pgrep -f VirtualFelicaCard.exe > /dev/null; then
 	mono stubs/VirtualFelicaCard/bin/Debug/net48/VirtualFelicaCard.exe stubs/VirtualFelicaCard/suica.card &
 	echo "virtual card: pid $!"
 fi
-cd 002_tadoruProxy/bin/Debug/net48
+cd tadoruProxy/bin/Debug/net48
 MONO_IOMAP=all exec mono-service --no-daemon tadoruProxy.exe
