@@ -85,9 +85,9 @@ namespace pelvaLio.FeliCa
             ret.Clear();
             try
             {
-                string sqlCommand = string.Format(selectBusNameFormat, lineCode, stationCode);
-                SQLiteCommand sqlCommand1 = new SQLiteCommand(sqlCommand, this.dbc);
-                reader = sqlCommand1.ExecuteReader();
+                string queryString = string.Format(selectBusNameFormat, lineCode, stationCode);
+                SQLiteCommand sqlCommand = new SQLiteCommand(queryString, this.dbc);
+                reader = sqlCommand.ExecuteReader();
                 // Only the first matching row is used; any further rows with the same codes are
                 // ignored.
                 if (reader.Read() == true)
@@ -128,9 +128,9 @@ namespace pelvaLio.FeliCa
             {
                 // Area, line and station codes together select one railway station; ItLuluca
                 // passes area 1 with one-byte line and station codes.
-                string sqlCommand = string.Format(selectStationNameFormat, areaCode, lineCode, stationCode);
-                SQLiteCommand sqlCommand1 = new SQLiteCommand(sqlCommand, this.dbc);
-                reader = sqlCommand1.ExecuteReader();
+                string queryString = string.Format(selectStationNameFormat, areaCode, lineCode, stationCode);
+                SQLiteCommand sqlCommand = new SQLiteCommand(queryString, this.dbc);
+                reader = sqlCommand.ExecuteReader();
                 if (reader.Read() == true)
                 {
                     ret.companyFullName = (reader.IsDBNull(0)) ? String.Empty : reader.GetString(0);
@@ -162,15 +162,15 @@ namespace pelvaLio.FeliCa
         public string GetVersionString()
         {
             string ret;
-            SQLiteCommand sqlCommand1;
+            SQLiteCommand sqlCommand;
             SQLiteDataReader reader;
 
             // Only building and running the query are guarded here; a failure at that point, such
             // as an unopened connection, yields an empty string.
             try
             {
-                sqlCommand1 = new SQLiteCommand(selectVersion, this.dbc);
-                reader = sqlCommand1.ExecuteReader();
+                sqlCommand = new SQLiteCommand(selectVersion, this.dbc);
+                reader = sqlCommand.ExecuteReader();
             }
             catch (Exception)
             {
