@@ -325,8 +325,8 @@ namespace pelvaLio.FeliCa
 
 			// ポーリング & カード取得
 			byte[] numberOfCard = new byte[1];
-			GCHandle lngPointer;
-			lngPointer = GCHandle.Alloc(numberOfCard, GCHandleType.Pinned);
+			GCHandle hNumberOfCard;
+			hNumberOfCard = GCHandle.Alloc(numberOfCard, GCHandleType.Pinned);
 			result = polling_and_get_card_information(ref StrutPolling, ref numberOfCard[0], ref strCardInfo);
 			// カードが取得できない場合もエラー
 			if (result == true && numberOfCard[0] == 0)
@@ -350,9 +350,9 @@ namespace pelvaLio.FeliCa
 				hPmm.Free();
 			}
 
-			if (lngPointer.IsAllocated)
+			if (hNumberOfCard.IsAllocated)
 			{
-				lngPointer.Free();
+				hNumberOfCard.Free();
 			}
 
 			return result;
@@ -618,15 +618,15 @@ namespace pelvaLio.FeliCa
 			strCallBack.hHandle = hWind;
 
 			// カードを見つけたら送信するメッセージを登録
-			byte[] arr1 = Array.ConvertAll((msgFindCard + "\0").ToCharArray(), c => Convert.ToByte(c));
+			byte[] btMessageOfCardFind = Array.ConvertAll((msgFindCard + "\0").ToCharArray(), c => Convert.ToByte(c));
 			GCHandle hMessageOfCardFind;
-			hMessageOfCardFind = GCHandle.Alloc(arr1, GCHandleType.Pinned);
+			hMessageOfCardFind = GCHandle.Alloc(btMessageOfCardFind, GCHandleType.Pinned);
 			strCallBack.lngMessageOfCardFind = hMessageOfCardFind.AddrOfPinnedObject().ToInt32();
 
 			// カードが監視範囲から外れたら送信するメッセージを登録
-			byte[] arr2 = Array.ConvertAll((msgLoseCard + "\0").ToCharArray(), c => Convert.ToByte(c));
+			byte[] btMessageOfCardLoss = Array.ConvertAll((msgLoseCard + "\0").ToCharArray(), c => Convert.ToByte(c));
 			GCHandle hMessageOfCardLoss;
-			hMessageOfCardLoss = GCHandle.Alloc(arr2, GCHandleType.Pinned);
+			hMessageOfCardLoss = GCHandle.Alloc(btMessageOfCardLoss, GCHandleType.Pinned);
 			strCallBack.lngMessageOfCardLoss = hMessageOfCardLoss.AddrOfPinnedObject().ToInt32();
 
 			// リトライ回数
