@@ -20,10 +20,10 @@ namespace pelvaLio.FeliCa
 		public static int ToInt(byte[] data, int index)
 		{
 			//byte[]は常にBigEndianなのでLittle形式に並び順を入れ替えてから処理します
-			int iRet = ((int)data[index + 0]) << 24;
-			iRet |= ((int)data[index + 1]) << 16;
-			iRet |= ((int)data[index + 2]) << 8;
-			iRet |= ((int)data[index + 3]);
+			int iRet = data[index + 0] << 24;
+			iRet |= data[index + 1] << 16;
+			iRet |= data[index + 2] << 8;
+			iRet |= data[index + 3];
 			return iRet;
 		}
 		public static int ToIntRev(byte[] data, int index)

@@ -200,8 +200,7 @@ namespace pelvaLio.FeliCa
 			this.balance = ItMisc.ToShort(data, 0x0b);
 			this.inStation = ItMisc.ToShort(data, 0x04);
 			this.outStation = ItMisc.ToShort(data, 0x06);
-			int tmpVal = ItMisc.ToInt(data, 0x0c);
-			this.point = ((tmpVal & 0xffffff) >> 4) / 10f;
+			this.point = ((ItMisc.ToInt(data, 0x0c) & 0xffffff) >> 4) / 10f;
 			this.transfer = (byte)(data[0x03] & 0x0f);
 		}
 	}

@@ -187,8 +187,8 @@ namespace pelvaLio.FeliCa
 		/// <param name="index">同日リストの連番を指定します。</param>
 		public ItIca(byte[] data, int index)
 		{
-			int amPm = data[0x02] * 10;
-			this.date = ItMisc.ToDate((ushort)ItMisc.ToShort(data, 0x00), amPm / 60, amPm % 60, index);
+			int time = data[0x02] * 10;
+			this.date = ItMisc.ToDate((ushort)ItMisc.ToShort(data, 0x00), time / 60, time % 60, index);
 			short money = ItMisc.ToShort(data, 0x0b);
 			int minus = 0xf000;
 			this.money = (money & 0x0800) == 0 ? (money & 0x0fff) * 10 : (money | (short)minus) * 10;
